@@ -11,6 +11,7 @@ namespace RemixOSPlayerDownloader
         [STAThread]
         static void Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach();
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
