@@ -20,7 +20,11 @@ namespace RemixOSPlayer
         {
             ThreadPool.QueueUserWorkItem((state) =>
             {
-                sendGaEventInternal(category, action, label, value);
+                // Events fill in one shared Parameters object, so they are sent one at a time.
+                lock (this)
+                {
+                    sendGaEventInternal(category, action, label, value);
+                }
             });
         }
 
@@ -50,7 +54,7 @@ namespace RemixOSPlayer
 
             //Device info
             cachedParameters.os = SystemInfo.GetOS();
-            cachedParameters.cpu = SystemInfo.GetOS();
+            cachedParameters.cpu = SystemInfo.GetCPU();
             cachedParameters.gpu = SystemInfo.GetGPU();
             cachedParameters.ram = SystemInfo.GetRAM();
             // Add .NET version to distinguish machines that have no JAHelper's dependencies.

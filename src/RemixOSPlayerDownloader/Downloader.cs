@@ -32,6 +32,8 @@ namespace RemixOSPlayerDownloader
             this.tempInstallPackagePath = Path.Combine(targetFolder, TEMP_DOWNLOAD_FOLDER);
             InitializeComponent();
             AppDomain.CurrentDomain.UnhandledException += sendUnhandledException;
+            // The download thread reports through Invoke, which needs the window handle.
+            CreateHandle();
             Run();
         }
 
@@ -185,6 +187,7 @@ namespace RemixOSPlayerDownloader
                     this.FormClosing -= Downloader_FormClosing;
                     this.Hide();
                     Thread.Sleep(1000);
+                    this.Close();
                 }
                 else
                 {
