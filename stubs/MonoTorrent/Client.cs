@@ -50,14 +50,13 @@ namespace MonoTorrent.Client
 
     public class TorrentSettings
     {
-        public int UploadSlots { get; set; }
         public int MaxConnections { get; set; }
         public int MaxDownloadSpeed { get; set; }
         public int MaxUploadSpeed { get; set; }
 
+        // aria2c has no setting for upload slots.
         public TorrentSettings(int uploadSlots, int maxConnections, int maxDownloadSpeed, int maxUploadSpeed)
         {
-            UploadSlots = uploadSlots;
             MaxConnections = maxConnections;
             MaxDownloadSpeed = maxDownloadSpeed;
             MaxUploadSpeed = maxUploadSpeed;
@@ -120,12 +119,6 @@ namespace MonoTorrent.Client
 
     public class PeersAddedEventArgs : EventArgs
     {
-        public int NewPeers { get; private set; }
-
-        public PeersAddedEventArgs(int newPeers)
-        {
-            NewPeers = newPeers;
-        }
     }
 
     public class FastResume
@@ -296,7 +289,7 @@ namespace MonoTorrent.Client
             connections += found;
             if (found > 0 && PeersFound != null)
             {
-                PeersFound(this, new PeersAddedEventArgs(found));
+                PeersFound(this, new PeersAddedEventArgs());
             }
             lock (stateLock)
             {
