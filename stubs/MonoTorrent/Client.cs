@@ -359,7 +359,7 @@ namespace MonoTorrent.Client.Tracker
 
     public class Tracker
     {
-        public Uri Uri { get; private set; }
+        readonly string url;
 
         // aria2c makes the announces itself and reports none of them through its RPC interface,
         // so this event is never raised.
@@ -367,14 +367,14 @@ namespace MonoTorrent.Client.Tracker
         public event EventHandler<AnnounceResponseEventArgs> AnnounceComplete;
 #pragma warning restore 67
 
-        internal Tracker(Uri uri)
+        internal Tracker(string url)
         {
-            Uri = uri;
+            this.url = url;
         }
 
         public override string ToString()
         {
-            return Uri.ToString();
+            return url;
         }
     }
 
@@ -384,7 +384,7 @@ namespace MonoTorrent.Client.Tracker
 
         internal TrackerTier(IEnumerable<string> urls)
         {
-            trackers = urls.Select(url => new Tracker(new Uri(url))).ToArray();
+            trackers = urls.Select(url => new Tracker(url)).ToArray();
         }
 
         public Tracker[] GetTrackers()
