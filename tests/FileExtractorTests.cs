@@ -51,6 +51,17 @@ namespace RemixOSPlayerDownloader.Tests
         }
 
         [Fact]
+        public void ExtractsWithACompletionSubscriberAlone()
+        {
+            var extractor = new FileExtractor(Path.Combine(folder, "target"), Package());
+            extractor.CompleteHandler += (success, error) => { lock (events) events.Add(success + ": " + error); completed.Set(); };
+            extractor.Run();
+
+            Assert.True(completed.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(new[] { "True: " }, events);
+        }
+
+        [Fact]
         public void ADamagedPackageFailsWith7ZipsErrorText()
         {
             string package = Package();

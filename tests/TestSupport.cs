@@ -3,8 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -18,13 +20,15 @@ namespace RemixOSPlayerDownloader.Tests
 {
     /// <summary>
     /// An HTTP server of the tests on 127.0.0.1: each request is answered with respond(request head),
-    /// then the connection closes. With bytesPerSecond above 0 the answer goes out slowly.
+    /// then the connection closes. With bytesPerSecond above 0 the answer goes out slowly. With a
+    /// Certificate, a CONNECT request opens a TLS tunnel, and its head is handed on with the head inside.
     /// </summary>
     sealed class LocalServer : IDisposable
     {
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly Func<string, byte[]> respond;
         readonly int bytesPerSecond;
+        public X509Certificate2 Certificate;
 
         public LocalServer(Func<string, byte[]> respond, int bytesPerSecond = 0)
         {
@@ -89,18 +93,18 @@ namespace RemixOSPlayerDownloader.Tests
             {
                 using (client)
                 {
-                    NetworkStream stream = client.GetStream();
-                    var head = new StringBuilder();
-                    while (!head.ToString().EndsWith("\r\n\r\n"))
+                    Stream stream = client.GetStream();
+                    string head = ReadHead(stream);
+                    if (Certificate != null && head.StartsWith("CONNECT "))
                     {
-                        int next = stream.ReadByte();
-                        if (next < 0)
-                        {
-                            return;
-                        }
-                        head.Append((char)next);
+                        byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                        stream.Write(established, 0, established.Length);
+                        var tls = new SslStream(stream);
+                        tls.AuthenticateAsServer(Certificate);
+                        stream = tls;
+                        head += ReadHead(stream);
                     }
-                    byte[] answer = respond(head.ToString());
+                    byte[] answer = respond(head);
                     int chunk = bytesPerSecond > 0 ? bytesPerSecond / 10 : answer.Length;
                     for (int offset = 0; offset < answer.Length; offset += chunk)
                     {
@@ -113,6 +117,21 @@ namespace RemixOSPlayerDownloader.Tests
             {
                 // The client went away.
             }
+        }
+
+        static string ReadHead(Stream stream)
+        {
+            var head = new StringBuilder();
+            while (!head.ToString().EndsWith("\r\n\r\n"))
+            {
+                int next = stream.ReadByte();
+                if (next < 0)
+                {
+                    throw new EndOfStreamException();
+                }
+                head.Append((char)next);
+            }
+            return head.ToString();
         }
 
         public void Dispose()
@@ -154,7 +173,17 @@ namespace RemixOSPlayerDownloader.Tests
             return path;
         }
 
-        /// <summary>Runs a command of this machine (7z, chmod) in folder.</summary>
+        /// <summary>A self-signed certificate for host, made with openssl.</summary>
+        public static X509Certificate2 Certificate(string host)
+        {
+            string folder = NewFolder();
+            Run(folder, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=" + host);
+            Run(folder, "openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:test " +
+                "-keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            return new X509Certificate2(Path.Combine(folder, "cert.pfx"), "test");
+        }
+
+        /// <summary>Runs a command of this machine (7z, chmod, openssl) in folder.</summary>
         public static void Run(string folder, string command, string arguments)
         {
             var start = new ProcessStartInfo(command, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };

@@ -57,6 +57,21 @@ namespace RemixOSPlayerDownloader.Tests
         }
 
         [Fact]
+        public void AnErrorWhileDownloadingFailsTheDownload()
+        {
+            // The package's file can't be written where a folder of its name stands.
+            Directory.CreateDirectory(Path.Combine(folder, "tempInstall", "package.7z"));
+            var content = new byte[200000];
+            using (var server = new LocalServer(LocalServer.Serve(content)))
+            {
+                NewDownloader(Files.Torrent(folder, "package.7z", content, server.Url("package.7z"))).start();
+
+                Assert.True(ended.Wait(TimeSpan.FromSeconds(60)));
+            }
+            Assert.Equal("Fail to download", failure);
+        }
+
+        [Fact]
         public void StopDuringADownloadSavesResumeDataAndDhtNodes()
         {
             var content = new byte[2000000];
@@ -73,6 +88,23 @@ namespace RemixOSPlayerDownloader.Tests
                 Assert.True(File.Exists(Path.Combine(folder, "tempInstall", "DhtNodes")));
                 string infoHash = MonoTorrent.Common.Torrent.Load(torrent).InfoHash.ToHex();
                 Assert.True(BEncodedValue.Decode<BEncodedDictionary>(File.ReadAllBytes(fastResume)).ContainsKey(infoHash));
+                Assert.False(ended.Wait(TimeSpan.FromSeconds(5)));
+            }
+        }
+
+        [Fact]
+        public void StopWhileAFinishedPackageIsCheckedRaisesNoSuccess()
+        {
+            var content = new byte[2000000];
+            using (var server = new LocalServer(LocalServer.Serve(content)))
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "tempInstall"));
+                File.WriteAllBytes(Path.Combine(folder, "tempInstall", "package.7z"), content);
+                TorrentDownloader downloader = NewDownloader(Files.Torrent(folder, "package.7z", content, server.Url("package.7z")));
+                downloader.ProgressHandler += percentage => downloader.stop();
+                downloader.start();
+
+                Files.WaitUntil(() => File.Exists(Path.Combine(folder, "tempInstall", "fastresume.data")), 60);
                 Assert.False(ended.Wait(TimeSpan.FromSeconds(5)));
             }
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using RemixOSPlayer;
 using Xunit;
@@ -28,10 +29,19 @@ namespace RemixOSPlayerDownloader.Tests
             Assert.Null(UpdateChecker.ParseJson(Json.Replace("\"1000\"", "\"big\"")));
         }
 
+        static readonly X509Certificate2 certificate = Files.Certificate("config.player-updates.example");
+
+        static LocalServer ConfigServer(Func<string, byte[]> respond)
+        {
+            return new LocalServer(respond) { Certificate = certificate };
+        }
+
+        /// <summary>Checks through a proxy on 127.0.0.1 that trusts this test's own certificate alone.</summary>
         static UpdateChecker.RemixOSPlayerVersion CheckThrough(int proxyPort)
         {
             IWebProxy proxy = WebRequest.DefaultWebProxy;
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", proxyPort);
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert.GetCertHashString() == certificate.Thumbprint;
             try
             {
                 return UpdateChecker.Check();
@@ -39,6 +49,7 @@ namespace RemixOSPlayerDownloader.Tests
             finally
             {
                 WebRequest.DefaultWebProxy = proxy;
+                ServicePointManager.ServerCertificateValidationCallback = null;
             }
         }
 
@@ -46,16 +57,17 @@ namespace RemixOSPlayerDownloader.Tests
         public void CheckReadsTheConfigAndMapsFailures()
         {
             string request = null;
-            using (var server = new LocalServer(head => { request = head; return LocalServer.Response("200 OK", Encoding.UTF8.GetBytes(Json)); }))
+            using (var server = ConfigServer(head => { request = head; return LocalServer.Response("200 OK", Encoding.UTF8.GetBytes(Json)); }))
             {
                 Assert.Equal("207", CheckThrough(server.Port).buildNumber);
-                Assert.StartsWith("GET http://config.player-updates.example/RemixOSPlayer/remixemu/windows/config.json", request);
+                Assert.StartsWith("CONNECT config.player-updates.example:443 ", request);
+                Assert.Contains("\r\n\r\nGET /RemixOSPlayer/remixemu/windows/config.json ", request);
             }
-            using (var server = new LocalServer(head => LocalServer.Response("503 Service Unavailable", new byte[0])))
+            using (var server = ConfigServer(head => LocalServer.Response("503 Service Unavailable", new byte[0])))
             {
                 Assert.Throws<UpdateChecker.ServerFailureException>(() => CheckThrough(server.Port));
             }
-            using (var server = new LocalServer(head => LocalServer.Response("200 OK", Encoding.UTF8.GetBytes("no json"))))
+            using (var server = ConfigServer(head => LocalServer.Response("200 OK", Encoding.UTF8.GetBytes("no json"))))
             {
                 Assert.Throws<UpdateChecker.ServerFailureException>(() => CheckThrough(server.Port));
             }

@@ -148,9 +148,12 @@ namespace Costura
 
         public static Assembly ResolveAssembly(string assemblyName)
         {
-            if (nullCache.ContainsKey(assemblyName))
+            lock (nullCache)
             {
-                return null;
+                if (nullCache.ContainsKey(assemblyName))
+                {
+                    return null;
+                }
             }
 
             var name = new AssemblyName(assemblyName);
@@ -166,7 +169,10 @@ namespace Costura
             {
                 // The failure is cached before the retargetable fallback, so that fallback is
                 // tried only once per name.
-                nullCache.Add(assemblyName, true);
+                lock (nullCache)
+                {
+                    nullCache[assemblyName] = true;
+                }
 
                 if (name.Flags == AssemblyNameFlags.Retargetable)
                 {

@@ -135,7 +135,7 @@ namespace RemixOSPlayer
 
         static public RemixOSPlayerVersion Check()
         {
-            String url = "http://config.player-updates.example/RemixOSPlayer/remixemu/windows/config.json";
+            String url = "https://config.player-updates.example/RemixOSPlayer/remixemu/windows/config.json";
 
             try
             {

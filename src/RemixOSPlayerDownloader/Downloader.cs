@@ -104,6 +104,7 @@ namespace RemixOSPlayerDownloader
 
                 if (!Utilities.Utility.CheckFreeSpaceAndComfirm(packageFilePath, fileExtractor.getTotalSize()))
                 {
+                    this.FormClosing -= Downloader_FormClosing;
                     Close();
                     return;
                 }
@@ -158,6 +159,7 @@ namespace RemixOSPlayerDownloader
                 ganalytics.SendGaEvent("downloader", "start_remixos_player_fail", ex.Message);
                 MessageBox.Show(String.Format("Cannot find the executable of Remix OS Player at {0}", playerPath),
                     "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
             ganalytics.SendGaEvent("downloader", "start_remixos_player_success");
         }

@@ -80,6 +80,7 @@ namespace RemixOSPlayerDownloader
             // After WaitForExit with no timeout, the asynchronous output events have been drained,
             // so totalSize holds its final value.
             proc.WaitForExit();
+            proc.Close();
 
             return totalSize;
         }
@@ -123,6 +124,7 @@ namespace RemixOSPlayerDownloader
             {
                 CompleteHandler.Invoke(false, errorMessage.ToString());
             }
+            proc.Close();
         }
 
         private void Process_OutputDataReceived(object sender, DataReceivedEventArgs e)
@@ -141,7 +143,7 @@ namespace RemixOSPlayerDownloader
                     {
                         // Raised once per progress line, so subscribers can receive the same
                         // percentage many times.
-                        ProgressHandler.Invoke(percentage);
+                        ProgressHandler?.Invoke(percentage);
                     }
                 }
             }

@@ -55,7 +55,8 @@ namespace RemixOSPlayerDownloader
             //hook unhandled execption.
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler((sender, e)=> {
                 Console.WriteLine(e.ExceptionObject);
-                shutdown();
+                if (torrentManager != null)
+                    shutdown();
             });
         }
 
@@ -175,13 +176,13 @@ namespace RemixOSPlayerDownloader
                 if (stopping)
                 {
                     shutdown();
-                    break;
+                    return;
                 }
                 if (i++ % 4 == 0)
                 {
                     sb.Remove(0, sb.Length);
-                    // Stopped or Seeding ends the loop; Seeding means every piece is present.
-                    running = torrentManager.State != TorrentState.Stopped && torrentManager.State != TorrentState.Seeding;
+                    // Stopped, Seeding or Error ends the loop; Seeding means every piece is present.
+                    running = torrentManager.State != TorrentState.Stopped && torrentManager.State != TorrentState.Seeding && torrentManager.State != TorrentState.Error;
                     AppendFormat(sb, "Downloading... {0:0.00} KB/sec", engine.TotalDownloadSpeed / 1024.0);
                     try
                     {
@@ -217,8 +218,7 @@ namespace RemixOSPlayerDownloader
                 }
                 System.Threading.Thread.Sleep(500); // We need to keep update the console window
             }
-            // Only fully downloaded files are reported. If none are, no success or failure event
-            // is raised.
+            // Only fully downloaded files are reported. If none are, the failure event is raised.
             List<String> downloadedFileList = new List<string>();
             foreach (var file in torrentManager.Torrent.Files)
             {
@@ -235,6 +235,10 @@ namespace RemixOSPlayerDownloader
                     SucceedHandler.Invoke(downloadedFileList);
                 }
                 catch (System.ObjectDisposedException) { ;}
+            }
+            else
+            {
+                try { FailedHandler.Invoke("Fail to download"); } catch (System.ObjectDisposedException) { ;}
             }
         }
 

@@ -11,8 +11,9 @@ namespace Utilities
             double len = bytes;
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
             int order = 0;
-            while (len >= 1024 && ++order < sizes.Length - 1)
+            while (len >= 1024 && order < sizes.Length - 1)
             {
+                order++;
                 len = len / 1024;
             }
 
