@@ -19,9 +19,9 @@ namespace RemixOSPlayer
 
         public static string GetRAM()
         {
-            ComputerInfo getCpu = new ComputerInfo();
+            ComputerInfo computerInfo = new ComputerInfo();
             // 4.0 G
-            UInt64 total = getCpu.TotalPhysicalMemory;
+            UInt64 total = computerInfo.TotalPhysicalMemory;
             return String.Format("{0}G", Math.Round(total / 1024 / 1024 * 2.0 / 1024) / 2.0);
         }
 
