@@ -111,7 +111,6 @@ namespace RemixOSPlayer
             try
             {
                 using (Stream data = WebRequest.Create(remixOSPlayerVersion.torrentUrl).GetResponse().GetResponseStream())
-                using (var _ = new StreamReader(data))
                 using (var outFile = new FileStream(filePath, FileMode.CreateNew))
                 {
                     data.CopyTo(outFile);

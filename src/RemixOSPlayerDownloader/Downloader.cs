@@ -97,7 +97,6 @@ namespace RemixOSPlayerDownloader
                 {
                     extractFolder = dInfo.Parent.FullName;
                 }
-                DriveInfo provider = new DriveInfo(packageFilePath);
                 fileExtractor = new FileExtractor(extractFolder, packageFilePath);
                 fileExtractor.CompleteHandler += OnExtractComplete;
                 fileExtractor.ProgressHandler += FileExtractor_ProgressHandler;
